@@ -92,7 +92,7 @@ namespace DidYouSeeThatMod.Tests
             return avatar;
         }
 
-        private static void AddBox(Vector3 center, Vector3 size)
+        protected static void AddBox(Vector3 center, Vector3 size)
         {
             var box = new GameObject("Wall").AddComponent<BoxCollider>();
             box.transform.position = center;

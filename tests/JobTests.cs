@@ -131,5 +131,59 @@ namespace DidYouSeeThatMod.Tests
                 Assert.InRange(fromHead.magnitude, environmental ? 4.5f : 0.3f, environmental ? 11.6f : 1f);
             }
         }
+
+        [Fact]
+        public void ShadowHaunt_ALonePlayerSeesAFigureAheadThatFadesInAndIsGoneAfterItsDuration()
+        {
+            LoadPlugin("[Sounds]\nWelcomeSoundChance = 0\n");
+            StartLevel();
+
+            Transform? shadow = null;
+            for (float t = 0f; t < 45f && shadow == null; t += Frame)
+            {
+                EngineLoop.Step(Frame);
+                shadow = Shadows().FirstOrDefault();
+            }
+
+            Assert.NotNull(shadow);
+            Assert.InRange(shadow!.position.z, 5f, 16.5f);
+            var renderer = shadow.GetComponentsInChildren<MeshRenderer>(true).First();
+            Run(0.3f);
+            Assert.True(renderer.sharedMaterial.color.a > 0.5f);
+            Run(3.5f);
+            Assert.Empty(Shadows());
+        }
+
+        [Fact]
+        public void TeamEvents_AGroupSoundAndAGroupShadowPlayHere()
+        {
+            PhotonNetwork.JoinRoom(2, 2, false);
+            LoadPlugin();
+            StartLevel();
+            var soundAt = new Vector3(3f, 1.2f, -6f);
+            var shadowAt = new Vector3(0f, 0f, 10f);
+
+            PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = 177, CustomData = new object[] { (byte)2, "whisper", soundAt } });
+            PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = 177, CustomData = new object[] { (byte)3, (byte)0, -1, shadowAt, shadowAt, 2f } });
+
+            var source = Assert.Single(Playing("whisper"));
+            Assert.Equal(soundAt, source.transform.position);
+            Assert.Equal(1f, source.spatialBlend);
+            Assert.Equal(shadowAt, Assert.Single(Shadows()).position);
+        }
+
+        [Fact]
+        public void Unload_RemovesThePatchesAndStopsListeningToTheTeam()
+        {
+            LoadPlugin("[Sounds]\nWakeUpCrouchChance = 1\n");
+            StartLevel();
+
+            UnityEngine.Object.Destroy(Plugin.gameObject);
+            Local.StartCrouch();
+            PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = 177, CustomData = new object[] { (byte)2, "whisper", Vector3.zero } });
+
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<AudioSource>());
+            Assert.DoesNotContain("com.user.repo.didyouseethat", Harmony.GetPatchInfo(CrouchMethod)?.Owners ?? (IEnumerable<string>)new string[0]);
+        }
     }
 }
