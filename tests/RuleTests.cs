@@ -104,6 +104,28 @@ namespace DidYouSeeThatMod.Tests
         }
 
         [Fact]
+        public void ShadowFigure_CopiesASpawnedEnemyWithItsFeetOnTheFloorAndNoTallerThanTheLimit()
+        {
+            LoadPlugin();
+            var enemy = new GameObject("Enemy").AddComponent<EnemyParent>();
+            enemy.EnableObject = new GameObject("EnableObject");
+            enemy.EnableObject.transform.position = new Vector3(0f, 3f, 30f);
+            var body = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            body.transform.SetParent(enemy.EnableObject.transform, false);
+            body.transform.localScale = new Vector3(1f, 1.95f, 1f);
+            new GameObject("EnemyDirector").AddComponent<EnemyDirector>().enemiesSpawned.Add(enemy);
+            var at = new Vector3(0f, 0f, 10f);
+
+            PhotonNetwork.NetworkingClient.OnEvent(new ExitGames.Client.Photon.EventData { Code = 177, CustomData = new object[] { (byte)3, (byte)1, 0, at, at, 3f } });
+
+            var parts = Assert.Single(Shadows()).GetComponentsInChildren<MeshRenderer>(true);
+            var figure = parts.Select(p => p.bounds).Aggregate((a, b) => { a.Encapsulate(b); return a; });
+            Assert.Single(parts);
+            Assert.Equal(0f, figure.min.y, 3);
+            Assert.Equal(2.6f, figure.size.y, 3);
+        }
+
+        [Fact]
         public void ShadowTrajectory_FallsBackToRaysAheadAndFailsWhenAWallBlocksTheView()
         {
             LoadPlugin();
