@@ -59,19 +59,11 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string section, string key, T defaultValue, string description)
+        internal ConfigEntry(T defaultValue)
         {
-            Section = section;
-            Key = key;
-            DefaultValue = defaultValue;
-            Description = description;
             Value = defaultValue;
         }
 
-        public string Section { get; }
-        public string Key { get; }
-        public T DefaultValue { get; }
-        public string Description { get; }
         public T Value { get; set; }
     }
 
@@ -109,7 +101,7 @@ namespace BepInEx.Configuration
         /// <summary>Takes the value the file holds for this entry, or the default, and saves the file.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(defaultValue);
             if (_fileValues.TryGetValue((section, key), out string text))
             {
                 try

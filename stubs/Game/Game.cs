@@ -73,15 +73,9 @@ public sealed class PlayerAvatarVisuals : MonoBehaviour
 
 public sealed class LevelGenerator : MonoBehaviour
 {
-    public bool Generated;
-
     /// <summary>Called when the level's rooms are all built.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GenerateDone()
-    {
-        Generated = true;
-        SemiFunc.CurrentScreen = GameScreen.Level;
-    }
+    public void GenerateDone() => SemiFunc.CurrentScreen = GameScreen.Level;
 }
 
 public sealed class LevelPoint : MonoBehaviour

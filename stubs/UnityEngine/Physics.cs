@@ -17,7 +17,6 @@ namespace UnityEngine
     {
         public Vector3 point;
         public float distance;
-        public Collider collider;
     }
 
     public abstract class Collider : Component
@@ -75,7 +74,7 @@ namespace UnityEngine
 
                 if (!found || distance < hitInfo.distance)
                 {
-                    hitInfo = new RaycastHit { point = origin + unit * distance, distance = distance, collider = collider };
+                    hitInfo = new RaycastHit { point = origin + unit * distance, distance = distance };
                     found = true;
                 }
             }
