@@ -412,7 +412,7 @@ namespace DidYouSeeThatMod.Services
                 string rendererName = renderer.gameObject.name;
                 if (rendererName.IndexOf("Debug", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     rendererName.IndexOf("Canvas", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    rendererName.IndexOf("UI", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    rendererName.IndexOf("UI", StringComparison.Ordinal) >= 0 ||
                     rendererName.IndexOf("Shadow", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     continue;
