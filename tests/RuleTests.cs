@@ -111,7 +111,6 @@ namespace DidYouSeeThatMod.Tests
             enemy.EnableObject = new GameObject("EnableObject");
             enemy.EnableObject.transform.position = new Vector3(0f, 3f, 30f);
             var body = GameObject.CreatePrimitive(PrimitiveType.Capsule);
-            body.name = "Suit";
             body.transform.SetParent(enemy.EnableObject.transform, false);
             body.transform.localScale = new Vector3(1f, 1.95f, 1f);
             new GameObject("EnemyDirector").AddComponent<EnemyDirector>().enemiesSpawned.Add(enemy);
