@@ -4,7 +4,6 @@ using UnityEngine;
 using DidYouSeeThatMod.Configuration;
 using DidYouSeeThatMod.Services;
 using DidYouSeeThatMod.Patches;
-using PluginConfig = BepInEx.Configuration;
 
 namespace DidYouSeeThatMod
 {
