@@ -324,7 +324,7 @@ namespace DidYouSeeThatMod.Services
         {
             try
             {
-                PlayerAvatar profile = null;
+                PlayerAvatar sourcePlayer = null;
                 var playerList = SemiFunc.PlayerGetList();
                 if (playerList != null && playerList.Count > 0)
                 {
@@ -343,28 +343,28 @@ namespace DidYouSeeThatMod.Services
                             continue;
                         }
 
-                        profile = candidate;
+                        sourcePlayer = candidate;
                         break;
                     }
 
-                    if (profile == null)
+                    if (sourcePlayer == null)
                     {
-                        profile = SemiFunc.PlayerAvatarLocal() ?? playerList[0];
+                        sourcePlayer = SemiFunc.PlayerAvatarLocal() ?? playerList[0];
                     }
                 }
                 else
                 {
-                    profile = SemiFunc.PlayerAvatarLocal();
+                    sourcePlayer = SemiFunc.PlayerAvatarLocal();
                 }
 
-                if (profile == null || profile.playerAvatarVisuals == null)
+                if (sourcePlayer == null || sourcePlayer.playerAvatarVisuals == null)
                 {
                     return false;
                 }
 
-                var sourceRoot = profile.playerAvatarVisuals.meshParent != null
-                    ? profile.playerAvatarVisuals.meshParent.transform
-                    : profile.playerAvatarVisuals.transform;
+                var sourceRoot = sourcePlayer.playerAvatarVisuals.meshParent != null
+                    ? sourcePlayer.playerAvatarVisuals.meshParent.transform
+                    : sourcePlayer.playerAvatarVisuals.transform;
 
                 return CopyRenderersAsShadowSnapshot(sourceRoot, targetRoot, shadowMaterial, maxHeightMeters: 2.1f);
             }
