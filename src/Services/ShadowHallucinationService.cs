@@ -155,21 +155,21 @@ namespace DidYouSeeThatMod.Services
 
                 // The floor point is measured from the player's position while the ray started at
                 // the eye.
-                Vector3 safeFloorFlat = SnapToFloor(localPlayer.transform.position + sideDirection * distance, obstructMask);
-                Vector3 headTargetFlat = safeFloorFlat + Vector3.up * 1.15f;
-                if (Physics.Linecast(eyePosition, headTargetFlat, obstructMask))
+                Vector3 safeFloor = SnapToFloor(localPlayer.transform.position + sideDirection * distance, obstructMask);
+                Vector3 headTarget = safeFloor + Vector3.up * 1.15f;
+                if (Physics.Linecast(eyePosition, headTarget, obstructMask))
                 {
                     continue;
                 }
 
                 if (isStatic)
                 {
-                    startPos = safeFloorFlat;
-                    endPos = safeFloorFlat;
+                    startPos = safeFloor;
+                    endPos = safeFloor;
                     return true;
                 }
 
-                BuildCorridorCrossingEndpoints(safeFloorFlat, sideDirection, obstructMask, out startPos, out endPos);
+                BuildCorridorCrossingEndpoints(safeFloor, sideDirection, obstructMask, out startPos, out endPos);
                 return true;
             }
 
